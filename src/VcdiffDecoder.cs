@@ -51,7 +51,7 @@ namespace ArabicPatcher
                 throw new InvalidDataException("ملف التعريب ليس بصيغة VCDIFF");
             int hdr = ReadByte(delta);
             // 0x01 ضغط ثانوي و0x02 جدول تعليمات خاص: غير مدعومين. 0x04 بيانات التطبيق تُتخطى.
-            if ((hdr & 0x03) != 0 || (hdr & ~0x07) != 0) throw new InvalidDataException("صيغة VCDIFF غير مدعومة (ضغط ثانوي أو جدول تعليمات خاص)");
+            if ((hdr & ~0x04) != 0) throw new InvalidDataException("صيغة VCDIFF غير مدعومة (ضغط ثانوي أو جدول تعليمات خاص)");
             if ((hdr & 0x04) != 0) ReadFully(delta, (int)ReadInt(delta));
 
             long written = 0;
@@ -61,7 +61,7 @@ namespace ArabicPatcher
                 int win;
                 while ((win = delta.ReadByte()) >= 0)
                 {
-                    if ((win & 0x02) != 0 || (win & ~0x05) != 0) throw new InvalidDataException("صيغة VCDIFF غير مدعومة (نافذة من الملف الناتج)");
+                    if ((win & ~0x05) != 0) throw new InvalidDataException("صيغة VCDIFF غير مدعومة (نافذة من الملف الناتج)");
                     byte[] source = new byte[0];
                     if ((win & 0x01) != 0)
                     {
