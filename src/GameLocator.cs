@@ -411,12 +411,14 @@ namespace ArabicPatcher
         /// has no files. Signatures are grouped by bare file name. Every top-level folder of each
         /// root (the fixed drives unless roots is given) is scanned in turn, and the search stops
         /// at the first confirmed folder. Returns null when cancelled or when nothing is found.
+        /// A variant with neither files nor markers contributes none.
         /// </summary>
         public static string DeepScan(GameConfig cfg, Func<bool> cancelled, Action<string, double> progress, List<string> roots = null)
         {
             var targets = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             foreach (var v in cfg.Variants)
             {
+                if (v.Files.Count + v.Markers.Count == 0) continue;
                 // For example, Data\game.pak is stored under the key "game.pak" with the full
                 // relative path kept for the suffix test in ScanTree.
                 string sig = (v.Files.Count > 0 ? v.Files[0].RelPath : v.Markers[0]).Replace('\\', Path.DirectorySeparatorChar);

@@ -167,16 +167,16 @@ namespace ArabicPatcher
                 using (var b = new SolidBrush(IsClose ? Theme.Bad : Theme.BtnHover))
                     g.FillPath(b, path);
             // The glyph half-size is 5 scaled pixels, so at scale 1 each stroke spans 10 pixels.
-            float cx = Width / 2f, s = 5 * Theme.Scale;
+            float cx = Width / 2f, cy = Height / 2f, s = 5 * Theme.Scale;
             using (var p = new Pen(hover ? Color.White : Theme.Muted, 1.6f * Theme.Scale))
             {
                 if (IsClose)
                 {
-                    g.DrawLine(p, cx - s, cx - s, cx + s, cx + s);
-                    g.DrawLine(p, cx + s, cx - s, cx - s, cx + s);
+                    g.DrawLine(p, cx - s, cy - s, cx + s, cy + s);
+                    g.DrawLine(p, cx + s, cy - s, cx - s, cy + s);
                 }
                 else
-                    g.DrawLine(p, cx - s, cx, cx + s, cx);
+                    g.DrawLine(p, cx - s, cy, cx + s, cy);
             }
         }
     }

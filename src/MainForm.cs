@@ -50,7 +50,6 @@ namespace ArabicPatcher
 
             int w = P(560), pad = P(24), cw = w - pad * 2;
             int y = P(8);
-            // The title buttons are square, since TitleButton draws its cross around one centre.
             var close = new TitleButton { IsClose = true, Bounds = new Rectangle(P(8), y, P(36), P(36)) };
             close.Click += (s, e) => Close();
             var min = new TitleButton { Bounds = new Rectangle(P(48), y, P(36), P(36)) };
