@@ -427,11 +427,10 @@ namespace ArabicPatcher
 
             Variant v = Active;
             List<PatchFile> files = v.Files;
-            int[] ist = st;
             long total = 0, done = 0;
             // Every file that is not already original gets restored. When all are original there
             // is nothing to do, which also keeps total non-zero for the divisions below.
-            for (int i = 0; i < files.Count; i++) if (ist[i] != 1) total += files[i].OrigSize;
+            for (int i = 0; i < files.Count; i++) if (st[i] != 1) total += files[i].OrigSize;
             if (total == 0) { p("تم", 1); return; }
 
             var tmps = new string[files.Count];
@@ -439,7 +438,7 @@ namespace ArabicPatcher
             {
                 for (int i = 0; i < files.Count; i++)
                 {
-                    if (ist[i] == 1) continue;
+                    if (st[i] == 1) continue;
                     PatchFile f = files[i];
                     string fp = Path.Combine(GameDir, f.RelPath);
                     string b = BackupPath(v, f);
@@ -452,7 +451,7 @@ namespace ArabicPatcher
                     // supplies it. An old-Arabic file with no backup cannot be restored.
                     if (File.Exists(b) && new FileInfo(b).Length == f.OrigSize)
                         Copy(b, tmps[i], n => { done += n; p("جارٍ إرجاع الملفات الأصلية…", 0.2 + 0.55 * done / total); });
-                    else if (ist[i] == 2 && f.RevRes != null)
+                    else if (st[i] == 2 && f.RevRes != null)
                     {
                         ApplyDelta(f.RevRes, fp, tmps[i], f.OrigSize, w => p("جارٍ إرجاع الملفات الأصلية…", 0.2 + 0.55 * (baseDone + w) / total));
                         // The delta callback only reports progress, so done is advanced here by
