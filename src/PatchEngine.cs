@@ -201,14 +201,14 @@ namespace ArabicPatcher
             int[] st = Detect(p, 0, 1);
             if (st == null) return GameState.Mismatch;
 
-            bool all0 = true, all1 = true, any2 = false;
+            bool allOrig = true, allAr = true, anyOld = false;
             // Any file in old-Arabic state makes the result Update, even if other files are Arabic
             // or original. Otherwise all original gives Original, all Arabic gives Arabic and any
             // mix gives Mixed. Example: states {2, 3} return Update, and {1, 2} return Mixed.
-            foreach (int s in st) { if (s != 1) all0 = false; if (s != 2) all1 = false; if (s == 3) any2 = true; }
-            if (any2) return GameState.Update;
-            if (all0) return GameState.Original;
-            if (all1) return GameState.Arabic;
+            foreach (int s in st) { if (s != 1) allOrig = false; if (s != 2) allAr = false; if (s == 3) anyOld = true; }
+            if (anyOld) return GameState.Update;
+            if (allOrig) return GameState.Original;
+            if (allAr) return GameState.Arabic;
             return GameState.Mixed;
         }
 
@@ -767,15 +767,15 @@ namespace ArabicPatcher
             Active = v;
             // odd marks any region in an unknown state; any marks Arabic or older Arabic bytes,
             // for OursPresent.
-            bool all0 = true, all1 = true, any2 = false, odd = false, any = false;
+            bool allOrig = true, allAr = true, anyOld = false, odd = false, any = false;
             foreach (RegionPatch r in v.Regions)
             {
                 int s = RegionState(r);
                 if (s == 0) odd = true;
-                if (s != 1) all0 = false;
-                if (s != 2) all1 = false;
+                if (s != 1) allOrig = false;
+                if (s != 2) allAr = false;
                 if (s == 2 || s == 3) any = true;
-                if (s == 3) any2 = true;
+                if (s == 3) anyOld = true;
             }
             OursPresent = any || AnyAddPresent(v);
             if (odd) return GameState.Mismatch;                         // not this regions-only patch
@@ -783,10 +783,10 @@ namespace ArabicPatcher
             // otherwise Arabic, which the tests below narrow down. Example: regions all Arabic
             // with AddCheck returning Update gives Update. Regions mixing original and Arabic,
             // with adds Arabic, give Mixed.
-            GameState add = v.Adds.Count > 0 ? AddCheck() : (all0 ? GameState.Original : GameState.Arabic);
-            if (all0 && add == GameState.Original) return GameState.Original;
-            if (all1 && add == GameState.Arabic) return GameState.Arabic;
-            if (any2 || add == GameState.Update) return GameState.Update;
+            GameState add = v.Adds.Count > 0 ? AddCheck() : (allOrig ? GameState.Original : GameState.Arabic);
+            if (allOrig && add == GameState.Original) return GameState.Original;
+            if (allAr && add == GameState.Arabic) return GameState.Arabic;
+            if (anyOld || add == GameState.Update) return GameState.Update;
             return GameState.Mixed;
         }
 
