@@ -290,7 +290,7 @@ namespace ArabicPatcher
             using (Stream rs = GameConfig.OpenResource(res))
             using (var gz = new GZipStream(rs, CompressionMode.Decompress))
             using (var buf = new BufferedStream(gz, 1 << 16))
-                VcdiffDecoder.Apply(source, buf, dest, size, new ProgressHandler(delegate(long w, long t) { onBytes(w); }));
+                VcdiffDecoder.Apply(source, buf, dest, size, (w, t) => onBytes(w));
         }
 
         public void Install(StepProgress p)
